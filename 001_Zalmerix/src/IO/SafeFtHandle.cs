@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
-using Zalmerix.Collections;
 using Zalmerix.GarneRel.Properties;
 
 namespace Zalmerix.IO

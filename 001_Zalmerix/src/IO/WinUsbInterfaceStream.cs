@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Threading;
 using MadWizard.WinUSBNet;
-using Zalmerix.Extensions;
 using Zalmerix.GarneRel.Properties;
 
 namespace Zalmerix.IO

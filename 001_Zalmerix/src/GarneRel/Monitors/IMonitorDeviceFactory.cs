@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Zalmerix.IO;
-using Zalmerix.Extensions;
 
 namespace Zalmerix.GarneRel.Monitors
 {

@@ -47,7 +47,7 @@ namespace Zalmerix.GarneRel.Monitors {
         /// <summary>
         /// A serial entry is left out of the list because it already shows in the selector text.
         /// </summary>
-        public bool DontShowInList { get { return PropertyType == PropertyType.Unavailable || PropertyType == PropertyType.DeviceSerial; } }
+        public bool DontShowInList { get { return PropertyType == PropertyType.Unknown || PropertyType == PropertyType.DeviceSerial; } }
         public bool Hidden { get { return PropertyType == PropertyType.HiddenReadOnly || PropertyType == PropertyType.HiddenReadWrite; } }
         /// <summary>
         /// The current-value property is read-only as well as the generic and hidden read-only
