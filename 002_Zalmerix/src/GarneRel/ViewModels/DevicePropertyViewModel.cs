@@ -110,14 +110,14 @@ namespace Zalmerix.GarneRel.ViewModels
                 // Types not listed here leave CommitValueCommand null.
                 default:
                     return;
-                case PropertyType.Original: // Cmdリスト
-                    // Original types reuse the parent's reload command.
+                case PropertyType.CurrentValue: // Cmdリスト
+                    // CurrentValue types reuse the parent's reload command.
                     this.CommitValueCommand = parent.ReloadCommand;
                     break;
-                case PropertyType.RW: // ReadWriteな値
-                case PropertyType.PreWarp:
-                case PropertyType.DeviceEvent:
-                case PropertyType.PointTrigger:
+                case PropertyType.GenericReadWrite: // ReadWriteな値
+                case PropertyType.HiddenReadWrite:
+                case PropertyType.ProtectedReadWrite:
+                case PropertyType.DeviceSerial:
                     this.CommitValueCommand = new AsyncCommand(
                         this.ProtectAsync(async () =>
                         {
@@ -140,7 +140,7 @@ namespace Zalmerix.GarneRel.ViewModels
                             }
                         }), parent.SharedExecutionState);
                     break;
-                case PropertyType.Now:
+                case PropertyType.DeviceTime:
                     this.CommitValueCommand = new AsyncCommand(
                         this.ProtectAsync(async () =>
                         {
@@ -150,9 +150,9 @@ namespace Zalmerix.GarneRel.ViewModels
                             this.MessageQueue?.Enqueue(Properties.Resources.TimeSynchronized);
                         }), parent.SharedExecutionState);
                     break;
-                case PropertyType.R: // ReadOnlyな値
-                case PropertyType.W: // Write(読み出せない)
-                    // R and W get a command that completes at once and does nothing.
+                case PropertyType.HiddenReadOnly: // ReadOnlyな値
+                case PropertyType.GenericReadOnly: // Write(読み出せない)
+                    // HiddenReadOnly and GenericReadOnly get a command that completes at once and does nothing.
                     this.CommitValueCommand = new AsyncCommand(() => Task.FromResult(0));
                     break;
             }
@@ -166,6 +166,11 @@ namespace Zalmerix.GarneRel.ViewModels
         /// 名称を返します
         /// </summary>
         public string Name => trait.Name;
+
+        /// <summary>
+        /// 表示名を返します
+        /// </summary>
+        public string DisplayName => Localizer.Get(Name);
 
         public PropertyType PropertyType => trait.PropertyType;
 
@@ -201,18 +206,18 @@ namespace Zalmerix.GarneRel.ViewModels
         /// <param name="showHiddenProperties">隠しプロパティを表示するかどうか</param>
         public bool IsShown(bool showHiddenProperties)
         {
-            // PointTrigger falls to default and is never shown, though it has a commit command.
-            // PreWarp is writable but shown only with hidden properties.
+            // DeviceSerial falls to default and is never shown, though it has a commit command.
+            // HiddenReadWrite is writable but shown only with hidden properties.
             switch (trait.PropertyType)
             {
-                case PropertyType.Now: // 現在時刻のような値
-                case PropertyType.Original: // 独自対応派生値の値
-                case PropertyType.RW: // ReadWriteな値
-                case PropertyType.W: // Write(読み出せない)
-                case PropertyType.DeviceEvent:
+                case PropertyType.DeviceTime: // 現在時刻のような値
+                case PropertyType.CurrentValue: // 独自対応派生値の値
+                case PropertyType.GenericReadWrite: // ReadWriteな値
+                case PropertyType.GenericReadOnly: // Write(読み出せない)
+                case PropertyType.ProtectedReadWrite:
                     return true;
-                case PropertyType.R: // ReadOnlyな値
-                case PropertyType.PreWarp:
+                case PropertyType.HiddenReadOnly: // ReadOnlyな値
+                case PropertyType.HiddenReadWrite:
                     return showHiddenProperties;
                 default:
                     // PropertyType.Ignored

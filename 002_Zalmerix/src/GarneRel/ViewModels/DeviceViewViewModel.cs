@@ -382,12 +382,12 @@ namespace Zalmerix.GarneRel.ViewModels
             => device?.SetDevicePropertyAsync(name, value) ?? Task.FromResult<object>(null);
 
         /// <summary>
-        /// Uses the first StringReadWrite property row as the one that sets the serial; order
+        /// Uses the first DeviceSerial property row as the one that sets the serial; order
         /// follows DevicePropertyTraits.
         /// </summary>
         IAsyncCommand FindSetSerialCommand() =>
             TypedData?.FirstOrDefault(x => x != null
-                                   && x.PropertyType == PropertyType.StringReadWrite)
+                                   && x.PropertyType == PropertyType.DeviceSerial)
                      ?.CommitValueCommand;
 
         private bool CanOpenCurrentTarget() => device == null;
