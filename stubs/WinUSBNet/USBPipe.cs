@@ -2,6 +2,7 @@
 // interface. Every transfer is an overlapped one, so a read waiting on the IN pipe does not hold
 // up a write on the OUT pipe.
 using System;
+using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -75,10 +76,14 @@ namespace MadWizard.WinUSBNet
                 throw error;
             }
 
-            // The event is signalled when the transfer ends, whether it succeeded or not.
+            // The event is signalled when the transfer ends, whether it succeeded or not. The
+            // OVERLAPPED then holds its NTSTATUS and byte count; they are read from it, not from
+            // winusb.dll, whose interface a close may have freed by then.
             ThreadPool.RegisterWaitForSingleObject(done, (state, timedOut) =>
             {
-                var error = WinUsbApi.WinUsb_GetOverlappedResult(handle, overlapped, out int transferred, false) ? null : WinUsbApi.Error(message);
+                var result = Marshal.PtrToStructure<NativeOverlapped>(overlapped);
+                int status = (int)result.InternalLow.ToInt64(), transferred = (int)result.InternalHigh.ToInt64();
+                var error = status >= 0 ? null : new USBException(message, new Win32Exception(WinUsbApi.RtlNtStatusToDosError(status)));
                 Release();
                 if (error == null)
                     tcs.SetResult(transferred);

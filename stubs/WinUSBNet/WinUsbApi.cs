@@ -1,5 +1,5 @@
-// Replacement for MadWizard.WinUSBNet, which no registry here serves: the kernel32 and winusb.dll
-// calls that the replacement's classes make.
+// Replacement for MadWizard.WinUSBNet, which no registry here serves: the kernel32, ntdll and
+// winusb.dll calls that the replacement's classes make.
 using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
@@ -58,8 +58,8 @@ namespace MadWizard.WinUSBNet
         [DllImport("winusb", SetLastError = true)]
         public static extern bool WinUsb_WritePipe(IntPtr interfaceHandle, byte pipeId, IntPtr buffer, int bufferLength, IntPtr lengthTransferred, IntPtr overlapped);
 
-        [DllImport("winusb", SetLastError = true)]
-        public static extern bool WinUsb_GetOverlappedResult(IntPtr interfaceHandle, IntPtr overlapped, out int numberOfBytesTransferred, bool wait);
+        [DllImport("ntdll")]
+        public static extern int RtlNtStatusToDosError(int status);
 
         [DllImport("winusb", SetLastError = true)]
         public static extern bool WinUsb_AbortPipe(IntPtr interfaceHandle, byte pipeId);

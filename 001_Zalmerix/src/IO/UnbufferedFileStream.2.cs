@@ -122,11 +122,13 @@ namespace Zalmerix.IO
 
 			void OnCompleted(int ec, int nb, IOverlapped overlapped)
 			{
+				// Release frees the Overlapped's data, through which its offset is read.
+				long position = overlapped.Offset;
 				Release();
 				cancelRegistration.Dispose();
 				switch (ec) {
 					case 0:
-						stream.TryAddPosition(overlapped.Offset, nb);
+						stream.TryAddPosition(position, nb);
 						tcs.TrySetResult(nb);
 						break;
 

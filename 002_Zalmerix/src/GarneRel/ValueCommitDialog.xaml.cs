@@ -51,10 +51,13 @@ namespace Zalmerix.GarneRel
                 {
                     var vm = new ViewModel(caption, initValue, type, validator, formatter);
                     var view = new ValueCommitDialog(vm);
-                    // Cancellation presses Cancel in code. Cancel's parameter is not true, so the
-                    // result becomes null. The registration ends when the dialog closes, so a
-                    // later cancel does not touch the closed view.
-                    using (token.Register(() => view.CloseButton.Command.Execute(view.CloseButton.CommandParameter)))
+                    // Cancellation presses Cancel in code, on the view's dispatcher whatever thread
+                    // cancels, and against the button so that it reaches the dialog whatever has
+                    // focus. Cancel's parameter is not true, so the result becomes null. The
+                    // registration ends when the dialog closes, so a later cancel does not touch
+                    // the closed view.
+                    using (token.Register(() => view.Dispatcher.BeginInvoke(new Action(() =>
+                        DialogHost.CloseDialogCommand.Execute(view.CloseButton.CommandParameter, view.CloseButton)))))
                     {
                         // Only Apply passes true. Esc (IsCancel) and token cancellation both give
                         // null, which is also returned when the confirmed value itself is null.

@@ -68,6 +68,14 @@ namespace Zalmerix.GarneRel.Monitors {
         private AsyncLock locker = new AsyncLock();
         private const int CommunicationTimeout = 1500;
 
+        protected override void Dispose(bool disposing) {
+            if (disposing) {
+                stream?.Dispose();
+            }
+            stream = null;
+            base.Dispose(disposing);
+        }
+
         private Task WriteAsync(string text) {
             return WriteAsync(text, CancellationToken.None);
         }
@@ -225,8 +233,9 @@ namespace Zalmerix.GarneRel.Monitors {
             // Unknown or read-only names complete without doing anything.
             return detail.setter?.Invoke(this, value) ?? Task.Delay(0);
         }
-        public override System.Threading.Tasks.Task ReloadValuesAsync() {
-            return Task.Delay(0);
+        public override async System.Threading.Tasks.Task ReloadValuesAsync() {
+            await SendCommandAsync(10);     // GET_DATETIME
+            await SendCommandAsync(19);     // GET_TIME
         }
         #endregion CommonMonitorInterface
 

@@ -206,7 +206,7 @@ namespace Zalmerix.GarneRel.Monitors
 						typeof(PSNMMonitor),
 						"P-Sensor",
 						ident,
-						d.DevicePath,
+						info.InstanceId,
 						() =>
 						{
 							var d2 = new PSNMMonitor(info)
