@@ -426,14 +426,14 @@ namespace Zalmerix.IO
 		/// Asks the parent hub for a string descriptor of the port the device is attached to.
 		/// </summary>
 		public static string GetUsbStringDescriptor(DeviceDescription desc, int descriptorIndex) {
-			var re = new Regex("Port_#([0-9a-fA-F]+)");
+			var re = new Regex("Port_#([0-9]+)");
 			using (var devp = HDevInfo.GetClassDevs(desc.InstanceId)) {
 				var d = devp.EnumDeviceInfo().First();
 				var locinfo = devp.GetStringProperty(d, SPDRP.LOCATION_INFORMATION);
 				var portstr = re.Match(locinfo).Groups[1].Value;
-				// The port is taken from location text such as "Port_#0003.Hub_#0001", which gives
-				// 3.
-				var port = uint.Parse(portstr, NumberStyles.HexNumber);
+				// The port is taken from location text such as "Port_#0010.Hub_#0001", whose number
+				// is decimal and gives 10.
+				var port = uint.Parse(portstr, NumberStyles.None, CultureInfo.InvariantCulture);
 				var hub_instid = devp.GetStringProperty(d, DEVPROPKEY.Device_Parent);
 				using (var hhub = GetClassDevs(hub_instid)) {
 					var hubIntf = hhub.EnumDeviceInterfaces(Guids.DEVINTERFACE_USB_HUB).Select((intf) => {

@@ -196,13 +196,16 @@ namespace Zalmerix.IO
 		{
 			switch (origin) {
 				case SeekOrigin.Begin:
-					return Interlocked.Exchange(ref internalPos, offset);
+					Interlocked.Exchange(ref internalPos, offset);
+					return offset;
 
 				case SeekOrigin.Current:
 					return Interlocked.Add(ref internalPos, offset);
 
 				default:
-					return Interlocked.Exchange(ref internalPos, (long)NativeMethods.MaybeThrowLastError(NativeMethods.SetFilePointer(handle, offset, SeekOrigin.End)));
+					long end = (long)NativeMethods.MaybeThrowLastError(NativeMethods.SetFilePointer(handle, offset, SeekOrigin.End));
+					Interlocked.Exchange(ref internalPos, end);
+					return end;
 			}
 		}
 

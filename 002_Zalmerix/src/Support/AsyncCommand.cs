@@ -100,7 +100,7 @@ namespace Zalmerix.Support
             // A fresh pending placeholder makes Execution report not completed, and so Busy true,
             // until ExecuteTaskAsync swaps in the real task.
             tcs = new TaskCompletionSource<T>();
-            var t = new NotifyTaskCompletion(tcs.Task);
+            var t = new NotifyTaskCompletion<T>(tcs.Task);
             Execution = t;
 
             // Set busy
@@ -117,7 +117,9 @@ namespace Zalmerix.Support
         {
             try
             {
-                Execution = new NotifyTaskCompletion(t);
+                // A task with the command's result type gets the typed watcher that the generic
+                // commands' Execution casts to.
+                Execution = t is Task<T> typed ? new NotifyTaskCompletion<T>(typed) : new NotifyTaskCompletion(t);
                 await Execution.TaskCompletion;
             }
             catch

@@ -142,7 +142,8 @@ namespace Zalmerix.Support
         /// <summary>
         /// コンストラクタ
         /// </summary>
-        public NotifyTaskCompletion(Task<TResult> task) : base(task)
+        /// <remarks>A null task is replaced by a never-completing Task&lt;TResult&gt;, as the base does.</remarks>
+        public NotifyTaskCompletion(Task<TResult> task) : base(task ?? new TaskCompletionSource<TResult>().Task)
         {
             // Result changes only on success, so it is raised off the IsSuccessfullyCompleted
             // notification.

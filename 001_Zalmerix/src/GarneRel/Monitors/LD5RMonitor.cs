@@ -3,6 +3,7 @@ using Zalmerix.GarneRel.Properties;
 using Zalmerix.Support;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.IO;
 using System.Text;
@@ -82,11 +83,8 @@ namespace Zalmerix.GarneRel.Monitors {
         private async Task WriteAsync(string text, CancellationToken token) {
             try {
                 var data = Encoding.UTF8.GetBytes(text);
-                // The lock serializes writes only; reads in ReadLineAsync are not under it, so
-                // concurrent commands can take each other's replies.
-                using (await locker.LockAsync(token).ConfigureAwait(false)) {
-                    await stream.WriteAsync(data, 0, data.Length, token);
-                }
+                // SendCommandAsync holds the lock from this write until the reply is read.
+                await stream.WriteAsync(data, 0, data.Length, token);
             } catch (TimeoutException) {
                 throw;
             } catch (OperationCanceledException) {
@@ -132,21 +130,26 @@ namespace Zalmerix.GarneRel.Monitors {
 
 
         /// <summary>
-        /// Arguments are joined to the command number with no separator before the first one, so
-        /// SendCommandAsync(18, 1, 30) sends "&gt;181,30\r\n".
+        /// The command number and its arguments are joined with commas, so
+        /// SendCommandAsync(18, 1, 30) sends "&gt;18,1,30\r\n".
         /// </summary>
         public async Task SendCommandAsync(int cmd, params int[] args) {
+            // One command at a time: the lock is held from the write until the reply is read, so
+            // concurrent commands cannot take each other's replies.
+            using var held = await locker.LockAsync().ConfigureAwait(false);
             // Writing and waiting for the reply share one 1500 ms budget; lines arriving in the
             // meantime also use it up.
-            var cancel = new CancellationTokenSource(CommunicationTimeout);
-            await WriteAsync(">" + cmd + string.Join(",", args) + "\r\n", cancel.Token);
+            using var cancel = new CancellationTokenSource(CommunicationTimeout);
+            await WriteAsync(">" + string.Join(",", new[] { cmd }.Concat(args)) + "\r\n", cancel.Token);
             for (; ; ) {
                 var r = await ReadLineAsync(128, cancel.Token);
+                // A line holding only CR is empty once trimmed and is skipped.
+                if (r.Length == 0) continue;
                 if (!r.StartsWith(">")) {
                     // Lines that start with neither ">" nor one of T, B, N, M, Z are treated as
                     // live readings: the second comma field becomes CurrentValue and the loop
                     // keeps waiting for the reply. A short line without a comma throws here.
-                    if (!"TBNMZ".Contains(r[0])) { CurrentValue = double.Parse(r.Split(',')[1]); continue; }
+                    if (!"TBNMZ".Contains(r[0])) { CurrentValue = double.Parse(r.Split(',')[1], CultureInfo.InvariantCulture); continue; }
                     break;
                 }
                 // The reply echo is parsed as comma-separated integers; its first value picks the
@@ -164,6 +167,10 @@ namespace Zalmerix.GarneRel.Monitors {
 			            // The period comes back as minutes and seconds: 1,30 gives 90 seconds.
 			            RecordPeriod = x[1] * 60 + x[2];
 			            break;
+                    case 21:    // SET_KVALUE
+                        // The K value comes back as its whole part and hundredths: 12,34 gives 12.34.
+                        KValue = x[1] + x[2] / 100.0;
+                        break;
                     default: break;
                 }
                 // Any echo ends the wait, including replies to commands it does not parse.
@@ -252,15 +259,14 @@ namespace Zalmerix.GarneRel.Monitors {
             }
         }
         public Task SetKValueAsync(double v) 
-            => SendCommandAsync(21, (int)v, (int)(v * 100) % 100);
+            => SendCommandAsync(21, (int)Math.Round(v * 100) / 100, (int)Math.Round(v * 100) % 100);
         private double _kValue;
         public double KValue {
             get { return _kValue; }
             private set {
                 if (_kValue != value) {
                     _kValue = value;
-                    // A change here raises DeviceClosed rather than PropertyChanged.
-                    RaiseDeviceClosed();
+                    RaisePropertyChanged();
                 }
             }
         }

@@ -350,15 +350,14 @@ namespace Zalmerix.GarneRel.Monitors {
         }
         public event PropertyChangedEventHandler PropertyChanged;
 
-        private bool closedEventFired;
+        private int closedEventFired;
         /// <summary>
         /// Subclass must remember to call this on disposing, even if it's in another context.
         /// </summary>
         protected void RaiseDeviceClosed() {
-            // The flag is not synchronized, so two threads closing at the same moment can both
-            // raise the event.
-            if (!closedEventFired) {
-                closedEventFired = true;
+            // The flag is set atomically, so two threads closing at the same moment raise the
+            // event once.
+            if (Interlocked.Exchange(ref closedEventFired, 1) == 0) {
                 DeviceClosed?.Invoke(this, new EventArgs());
             }
         }

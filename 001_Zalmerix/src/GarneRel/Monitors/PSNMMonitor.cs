@@ -4,6 +4,7 @@ using Zalmerix.GarneRel.Properties;
 using Zalmerix.Support;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -288,7 +289,7 @@ namespace Zalmerix.GarneRel.Monitors
 		void TryParseAndDo(string s, Action<double> f)
 		{
 			double v;
-			if (double.TryParse(s, out v))
+			if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v))
 			{
 				f(v);
 			}
@@ -361,7 +362,8 @@ namespace Zalmerix.GarneRel.Monitors
 					// Each line begins with a one-character tag that selects the handler below;
 					// the text after the tag is the payload. "#123" gives tag '#' and payload
 					// "123".
-					var line = Encoding.UTF8.GetString(buffer, 1, StringPartLen1 - 1);
+					// A blank line has no tag; it gives an empty payload and matches no handler.
+					var line = StringPartLen1 == 0 ? "" : Encoding.UTF8.GetString(buffer, 1, StringPartLen1 - 1);
 					char identifier = (char)buffer[0];
 
 					// Drops the consumed line and its newline, keeping any bytes already received
@@ -470,8 +472,8 @@ namespace Zalmerix.GarneRel.Monitors
 							else
 							{
 								// Before any download, and again after one finishes, dumpBuffer is
-								// null, so a stray ',' line then throws and ends the reader loop.
-								this.dumpBuffer.Add(line);
+								// null, so a stray ',' line is dropped.
+								this.dumpBuffer?.Add(line);
 							}
 							break;
 
@@ -545,9 +547,8 @@ namespace Zalmerix.GarneRel.Monitors
 			}
 			finally
 			{
-				// The closing "p" uses the same timed token, so it also fails once the timeout has
-				// passed.
-				await WriteAsync("p\n", cts1.Token);
+				// The closing "p" gets a fresh timed token, so it is still sent after a timeout.
+				await WriteAsync("p\n", new CancellationTokenSource(CommunicationTimeout).Token);
 			}
 		}
 
@@ -602,7 +603,7 @@ namespace Zalmerix.GarneRel.Monitors
 			finally
 			{
 				Interlocked.Exchange(ref this.dumpBuffer, null);
-				await WriteAsync("p\n", cts.Token);
+				await WriteAsync("p\n", new CancellationTokenSource(CommunicationTimeout).Token);
 				if (progress != null)
 				{
 					progress.Report(double.NaN);
@@ -663,7 +664,7 @@ namespace Zalmerix.GarneRel.Monitors
 			finally
 			{
 				Interlocked.Exchange(ref this.dumpBuffer, null);
-				await WriteAsync("p\n", cts.Token);
+				await WriteAsync("p\n", new CancellationTokenSource(CommunicationTimeout).Token);
 			}
 			return ret;
 		}
@@ -702,7 +703,7 @@ namespace Zalmerix.GarneRel.Monitors
 			}
 			finally
 			{
-				await WriteAsync("p\n", cts.Token);
+				await WriteAsync("p\n", new CancellationTokenSource(CommunicationTimeout).Token);
 			}
 		}
 
@@ -752,9 +753,8 @@ namespace Zalmerix.GarneRel.Monitors
 		#region K Value
 		public async Task SetKValueAsync(double kvalue)
 		{
-			// The value is formatted with the current culture, so the decimal separator follows
-			// local settings.
-			await WriteAsync("\ns\nk" + kvalue + "\nq\n", new CancellationTokenSource(CommunicationTimeout).Token);
+			// The value is formatted with the invariant culture, so the decimal separator is a dot.
+			await WriteAsync("\ns\nk" + kvalue.ToString(CultureInfo.InvariantCulture) + "\nq\n", new CancellationTokenSource(CommunicationTimeout).Token);
 		}
 		public double KValue
 		{
@@ -815,14 +815,17 @@ namespace Zalmerix.GarneRel.Monitors
 		public override async Task ReloadValuesAsync()
 		{
 			var cts = new CancellationTokenSource(CommunicationTimeout);
+			// The slot is taken before the request is written, so a reply that comes at once still
+			// completes the slot awaited here.
+			var slot = currentValueSlot;
 			try
 			{
 				await WriteAsync("\ns\nt\nk\np\n#\nq\n", cts.Token);
 				// Waits until the next '#' reply sets CurrentValue, whether or not the value
 				// actually changed.
-				using (cts.Token.Register(() => currentValueSlot.TrySetCanceled()))
+				using (cts.Token.Register(() => slot.TrySetCanceled()))
 				{
-					await currentValueSlot.Task;
+					await slot.Task;
 				}
 			}
 			catch (OperationCanceledException)

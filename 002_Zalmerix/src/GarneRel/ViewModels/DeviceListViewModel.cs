@@ -154,11 +154,12 @@ namespace Zalmerix.GarneRel.ViewModels
         {
             if (CanOpenCurrentTarget())
             {
-                // SelectedTarget is read again after the await; if the selection changed
-                // meanwhile, a different item becomes current.
-                await SelectedTarget.OpenDeviceCommand.ExecuteAsync(null);
+                // The target is kept across the await, so the device that was opened becomes
+                // current even if the selection changed meanwhile.
+                var target = SelectedTarget;
+                await target.OpenDeviceCommand.ExecuteAsync(null);
                 OpenedDevices.Refresh();
-                OpenedDevices.MoveCurrentTo(SelectedTarget);
+                OpenedDevices.MoveCurrentTo(target);
             }
         }
 

@@ -144,9 +144,8 @@ namespace Zalmerix.GarneRel.ViewModels
                     this.CommitValueCommand = new AsyncCommand(
                         this.ProtectAsync(async () =>
                         {
-                            // Sends the pending value, which SetDeviceValue sets to the last value
-                            // read.
-                            await parent.SetDevicePropertyAsync(Name, this._deviceValue);
+                            // Sends the current time, not the last value read from the device.
+                            await parent.SetDevicePropertyAsync(Name, DateTime.Now);
                             this.MessageQueue?.Enqueue(Properties.Resources.TimeSynchronized);
                         }), parent.SharedExecutionState);
                     break;

@@ -260,8 +260,9 @@ namespace Zalmerix.GarneRel.ViewModels
             // The new value is read back from the device instead of from the event, which carries
             // only the name.
             object value = await (sender as MonitorDeviceBase).GetDevicePropertyAsync(e.PropertyName);
+            // TypedData is null once the device has closed; the change is then dropped.
             DevicePropertyViewModel m = TypedData
-                .FirstOrDefault(d => d.Name == e.PropertyName);
+                ?.FirstOrDefault(d => d.Name == e.PropertyName);
             if (m != null)
                 m.SetDeviceValue(value);
             if (e.PropertyName == "DeviceSerial")
