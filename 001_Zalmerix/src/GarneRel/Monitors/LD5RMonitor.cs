@@ -258,8 +258,10 @@ namespace Zalmerix.GarneRel.Monitors {
                 }
             }
         }
-        public Task SetKValueAsync(double v) 
-            => SendCommandAsync(21, (int)Math.Round(v * 100) / 100, (int)Math.Round(v * 100) % 100);
+        public Task SetKValueAsync(double v) {
+            int hundredths = (int)Math.Round(v * 100);
+            return SendCommandAsync(21, hundredths / 100, hundredths % 100);
+        }
         private double _kValue;
         public double KValue {
             get { return _kValue; }
