@@ -178,7 +178,7 @@ namespace Zalmerix.IO
 		//  __inout_opt  LPOVERLAPPED lpOverlapped
 		//);
 		[DllImport("kernel32", SetLastError = true)]
-		private static extern bool DeviceIoControl(SafeFileHandle handle, int ioControlCode, [In]byte[] inBuffer, int inBufferSize, [Out]byte[] outBuffer, int outBufferSize, out int bytesReturnded, IntPtr opverlapped);
+		private static extern bool DeviceIoControl(SafeFileHandle handle, int ioControlCode, [In]byte[] inBuffer, int inBufferSize, [Out]byte[] outBuffer, int outBufferSize, out int bytesReturned, IntPtr overlapped);
 
 		/// <summary>
 		/// Used by the P/Invoke marshaler to build the handle returned from SetupDiGetClassDevs.
@@ -237,10 +237,10 @@ namespace Zalmerix.IO
 
 		public string GetStringProperty(PSP_DEVINFO_DATA data, SPDRP key) {
 			int type;
-			var data0 = GetProperty(data, key, out type);
+			var buff = GetProperty(data, key, out type);
 			// Type 1 is REG_SZ. The buffer includes the terminating NUL, which TrimEnd strips.
-			if (type == 1 && data0 != null) {
-				return Encoding.Unicode.GetString(data0).TrimEnd('\0');
+			if (type == 1 && buff != null) {
+				return Encoding.Unicode.GetString(buff).TrimEnd('\0');
 			} else {
 				return null;
 			}
@@ -248,20 +248,20 @@ namespace Zalmerix.IO
 
 		public string GetStringProperty(PSP_DEVINFO_DATA data, DEVPROPKEY key) {
 			DevPropType type;
-			var data0 = GetProperty(data, ref key, out type);
+			var buff = GetProperty(data, ref key, out type);
 			switch (type) {
 				case DevPropType.EMPTY:
 					return "";
 				case DevPropType.NULL:
 					return null;
 				case DevPropType.GUID:
-					return new Guid(data0).ToString();
+					return new Guid(buff).ToString();
 				case DevPropType.STRING:
-					return Encoding.Unicode.GetString(data0).TrimEnd('\0');
+					return Encoding.Unicode.GetString(buff).TrimEnd('\0');
 				case DevPropType.STRING_LIST:
 					// A list arrives as NUL-separated strings ending in an extra NUL.
 					// RemoveEmptyEntries drops the empty tail, so "A\0B\0\0" becomes "A\nB".
-					return string.Join("\n", Encoding.Unicode.GetString(data0).Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries));
+					return string.Join("\n", Encoding.Unicode.GetString(buff).Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries));
 				default:
 					return null;
 			}
@@ -269,14 +269,14 @@ namespace Zalmerix.IO
 
 		public Guid? GetGuidProperty(PSP_DEVINFO_DATA data, DEVPROPKEY key) {
 			DevPropType type;
-			var data0 = GetProperty(data, ref key, out type);
+			var buff = GetProperty(data, ref key, out type);
 			switch (type) {
 				case DevPropType.GUID:
-					return new Guid(data0);
+					return new Guid(buff);
 				case DevPropType.STRING:
 					// A textual GUID is parsed by the Guid constructor, which throws on malformed
 					// text.
-					return new Guid(Encoding.Unicode.GetString(data0).TrimEnd('\0'));
+					return new Guid(Encoding.Unicode.GetString(buff).TrimEnd('\0'));
 				default:
 					return null;
 			}
@@ -284,11 +284,11 @@ namespace Zalmerix.IO
 
 		public string[] GetMultiStringProperty(PSP_DEVINFO_DATA data, SPDRP key) {
 			int type;
-			byte[] data0 = GetProperty(data, key, out type);
+			byte[] buff = GetProperty(data, key, out type);
 			// 0x007 is REG_MULTI_SZ, a double-NUL-terminated list. For example, "A\0B\0\0" yields
 			// { "A", "B" }.
-			if (type == 0x007 && data0 != null) {
-				return Encoding.Unicode.GetString(data0)
+			if (type == 0x007 && buff != null) {
+				return Encoding.Unicode.GetString(buff)
 					.Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
 			} else {
 				return null;
@@ -297,18 +297,18 @@ namespace Zalmerix.IO
 
 		public string[] GetMultiStringProperty(PSP_DEVINFO_DATA data, DEVPROPKEY key) {
 			DevPropType type;
-			var data0 = GetProperty(data, ref key, out type);
+			var buff = GetProperty(data, ref key, out type);
 			switch (type) {
 				case DevPropType.EMPTY:
 					return new string[] { };
 				case DevPropType.NULL:
 					return new string[] { };
 				case DevPropType.GUID:
-					return new string[] { new Guid(data0).ToString() };
+					return new string[] { new Guid(buff).ToString() };
 				case DevPropType.STRING:
-					return new string[] { Encoding.Unicode.GetString(data0).TrimEnd('\0') };
+					return new string[] { Encoding.Unicode.GetString(buff).TrimEnd('\0') };
 				case DevPropType.STRING_LIST:
-					return Encoding.Unicode.GetString(data0).Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
+					return Encoding.Unicode.GetString(buff).Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
 				default:
 					return null;
 			}

@@ -17,7 +17,7 @@ namespace Zalmerix.IO
 		/// </summary>
 		internal sealed unsafe class ReadWriteTaskState : Overlapped, IOverlapped
 		{
-			const int ERROR_HANDLE_EOF = 38;
+			internal const int ERROR_HANDLE_EOF = 38;
 			const int ERROR_IO_PENDING = 997;
 			const int ERROR_OPERATION_ABORTED = 995;
 

@@ -56,7 +56,7 @@ namespace Zalmerix.IO
 			}
 		}
 
-		internal IntPtr DengerousGetHandle()
+		internal IntPtr DangerousGetHandle()
 		{
 			return handle.DangerousGetHandle();
 		}
@@ -347,9 +347,9 @@ namespace Zalmerix.IO
 			}
 			catch (Win32Exception e) {
 				pio?.Cancel();
-				// 38 is ERROR_HANDLE_EOF. It maps to EndOfStreamException, and every other native
-				// error becomes IOException.
-				if (e.NativeErrorCode == 38) {
+				// ERROR_HANDLE_EOF maps to EndOfStreamException, and every other native error
+				// becomes IOException.
+				if (e.NativeErrorCode == ReadWriteTaskState.ERROR_HANDLE_EOF) {
 					throw new EndOfStreamException(e.Message, e);
 				}
 				throw new IOException(e.Message, e);
@@ -362,15 +362,15 @@ namespace Zalmerix.IO
 				throw new ArgumentNullException(nameof(asyncResult));
 			}
 
-			Task<int> taskState = asyncResult as Task<int>;
-			if (taskState == null) {
+			Task<int> task = asyncResult as Task<int>;
+			if (task == null) {
 				throw new ArgumentException("Invalid asyncResult");
 			}
 
 			asyncResult.AsyncWaitHandle.WaitOne();
 			asyncResult.AsyncWaitHandle.Dispose();
 
-			return taskState.GetAwaiter().GetResult();
+			return task.GetAwaiter().GetResult();
 		}
 
 		public override void Flush()

@@ -141,13 +141,13 @@ namespace Zalmerix.GarneRel.Monitors {
                 // first call. LoadFile on an assembly already loaded does not add a second copy of
                 // its types to the list.
                 if (assemblies == null) {
-                    string path1 = System.Reflection.Assembly.GetEntryAssembly().Location;
-                    string myName1 = Path.GetFileName(path1);
-                    if (Path.IsPathRooted(path1)) {
-                        foreach (var dll in Directory.GetFiles(Path.GetDirectoryName(path1), "Lib*Io.dll")) {
+                    string entryPath = System.Reflection.Assembly.GetEntryAssembly().Location;
+                    string entryName = Path.GetFileName(entryPath);
+                    if (Path.IsPathRooted(entryPath)) {
+                        foreach (var dll in Directory.GetFiles(Path.GetDirectoryName(entryPath), "Lib*Io.dll")) {
                             // Keeps the entry assembly from being loaded a second time if its name
                             // matches the pattern.
-                            if (Path.GetFileName(dll) == myName1) continue;
+                            if (Path.GetFileName(dll) == entryName) continue;
                             Assembly.LoadFile(dll);
                         }
                     }
@@ -169,25 +169,25 @@ namespace Zalmerix.GarneRel.Monitors {
             var ret = new List<MonitorDeviceDescription>();
             var tasks = new List<Task<MonitorDeviceDescription>>();
 
-            var levice = HDevInfo.EnumDevices(HDevInfo.Guids.DEVINTERFACE_USB_DEVICE).ToList();
+            var devices = HDevInfo.EnumDevices(HDevInfo.Guids.DEVINTERFACE_USB_DEVICE).ToList();
             // Duplicate DevicePath values in devicesAlreadyOpened make ToDictionary throw.
-            var tt = devicesAlreadyOpened.ToDictionary(o => o.DevicePath);
+            var opened = devicesAlreadyOpened.ToDictionary(o => o.DevicePath);
 
             // we have only 10 seconds to examine devices
             var cancel = new CancellationTokenSource(10000);
-            foreach (var desc in levice) {
+            foreach (var desc in devices) {
                 MonitorDeviceDescription item;
-                if (tt.TryGetValue(desc.InstanceId, out item)) {
+                if (opened.TryGetValue(desc.InstanceId, out item)) {
                     // Devices already open are not probed again; a copy of their earlier
                     // description is returned so their port is not touched.
                     tasks.Add(Task.FromResult(new MonitorDeviceDescription(item.MonitorDeviceObjectType, item.ProductName, item.DeviceSerial, item.DevicePath, item.Constructor)));
                     continue;
                 }
                 try {
-                    var requests = factories
+                    var request = factories
                         .FirstOrDefault(r => r.IsCreatable(desc))
                         ?.CreateAsync(desc, cancel.Token);
-                    tasks.Add(requests);
+                    tasks.Add(request);
                 } catch { }
             }
             foreach (var task in tasks.Where(x => x != null))

@@ -358,19 +358,19 @@ namespace Zalmerix.GarneRel.Monitors
 						}
 					}
 
-					var StringPartLen1 = buffer.TakeWhile(x => x != '\n').Count();
+					var lineLength = buffer.TakeWhile(x => x != '\n').Count();
 					// Each line begins with a one-character tag that selects the handler below;
 					// the text after the tag is the payload. "#123" gives tag '#' and payload
 					// "123".
 					// A blank line has no tag; it gives an empty payload and matches no handler.
-					var line = StringPartLen1 == 0 ? "" : Encoding.UTF8.GetString(buffer, 1, StringPartLen1 - 1);
+					var line = lineLength == 0 ? "" : Encoding.UTF8.GetString(buffer, 1, lineLength - 1);
 					char identifier = (char)buffer[0];
 
 					// Drops the consumed line and its newline, keeping any bytes already received
 					// after it. If bufLen is 20 and the line took 7 bytes, 12 bytes remain for the
 					// next pass.
-					buffer = buffer.Take(bufLen).Skip(StringPartLen1 + 1).ToArray();
-					bufLen -= StringPartLen1 + 1;
+					buffer = buffer.Take(bufLen).Skip(lineLength + 1).ToArray();
+					bufLen -= lineLength + 1;
 
 					switch (identifier)
 					{
@@ -510,20 +510,20 @@ namespace Zalmerix.GarneRel.Monitors
 		public async Task SetSerialStringAsync(string serial)
 		{
 			serial = VerifySerialString(serial);
-			var cts1 = new CancellationTokenSource(CommunicationTimeout);
-			var tcs1 = new TaskCompletionSource<string>();
+			var cts = new CancellationTokenSource(CommunicationTimeout);
+			var tcs = new TaskCompletionSource<string>();
 
-			using (await locker.LockAsync(cts1.Token).ConfigureAwait(false))
+			using (await locker.LockAsync(cts.Token).ConfigureAwait(false))
 			{
-				setSerialTaskSource = tcs1;
+				setSerialTaskSource = tcs;
 			}
 
 			try
 			{
-				await WriteAsync("\ns\n!" + serial + "\n", cts1.Token);
-				using (cts1.Token.Register(() => tcs1.TrySetCanceled()))
+				await WriteAsync("\ns\n!" + serial + "\n", cts.Token);
+				using (cts.Token.Register(() => tcs.TrySetCanceled()))
 				{
-					string s = await tcs1.Task;
+					string s = await tcs.Task;
 					// The device echoes back the serial it stored. Any mismatch is treated as
 					// failure.
 					if (s.ToUpper() != serial.ToUpper())
@@ -536,7 +536,7 @@ namespace Zalmerix.GarneRel.Monitors
 			{
 				// A timeout from this method's own token becomes TimeoutException; any other
 				// cancellation is rethrown unchanged.
-				if (cts1.IsCancellationRequested)
+				if (cts.IsCancellationRequested)
 				{
 					throw new TimeoutException("SetString");
 				}
@@ -889,7 +889,7 @@ namespace Zalmerix.GarneRel.Monitors
 					Converter = converter,
 					Formatter = formatter,
 				},
-				setter = (m, v) => setter((PSNMMonitor)m, (T)v),
+				setter = (m, v) => setter(m, (T)v),
 				getter = (m) => getter(m).ContinueWith(t => (object)t.Result),
 			};
 		}
