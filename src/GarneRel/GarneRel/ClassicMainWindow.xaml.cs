@@ -67,10 +67,9 @@ namespace Zalmerix.GarneRel
                 {
                     // The size is in device pixels, for example Height 16 at a 1.5 scale gives a
                     // 24x24 icon. The icon is rebuilt on every DPI change.
-                    var i = new System.Drawing.Icon(System.Drawing.SystemIcons.Shield, new System.Drawing.Size((int)(shield.Height * dpi.ScaleFactorXY.X), (int)(shield.Height * dpi.ScaleFactorXY.Y)));
-                    using (i)
+                    using (var shieldIcon = new System.Drawing.Icon(System.Drawing.SystemIcons.Shield, new System.Drawing.Size((int)(shield.Height * dpi.ScaleFactorXY.X), (int)(shield.Height * dpi.ScaleFactorXY.Y))))
                     {
-                        shield.Source = Imaging.CreateBitmapSourceFromHIcon(i.Handle, System.Windows.Int32Rect.Empty, null);
+                        shield.Source = Imaging.CreateBitmapSourceFromHIcon(shieldIcon.Handle, System.Windows.Int32Rect.Empty, null);
                     }
                     devmgrTextButton.Visibility = Visibility.Visible;
                 }
@@ -86,10 +85,9 @@ namespace Zalmerix.GarneRel
                     // is.
                     using (var icon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.SystemDirectory + "\\devmgmt.msc"))
                     {
-                        var icon2 = new System.Drawing.Icon(icon, new System.Drawing.Size((int)(button.Height * dpi.ScaleFactorXY.X), (int)(button.Height * dpi.ScaleFactorXY.Y)));
-                        using (icon2)
+                        using (var scaledIcon = new System.Drawing.Icon(icon, new System.Drawing.Size((int)(button.Height * dpi.ScaleFactorXY.X), (int)(button.Height * dpi.ScaleFactorXY.Y))))
                         {
-                            button.Source = Imaging.CreateBitmapSourceFromHIcon(icon2.Handle, System.Windows.Int32Rect.Empty, null);
+                            button.Source = Imaging.CreateBitmapSourceFromHIcon(scaledIcon.Handle, System.Windows.Int32Rect.Empty, null);
                         }
                     }
                     // The icon button replaces the text button only once its icon loads, so the

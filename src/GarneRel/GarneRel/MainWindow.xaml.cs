@@ -58,10 +58,9 @@ namespace Zalmerix.GarneRel
                     {
                         // The size comes from the 16 unit Height times the DPI scale, for example
                         // 16 at 1.25 gives 20x20.
-                        var iconN = new System.Drawing.Icon(icon, new System.Drawing.Size((int)(button.Height * dpi.ScaleFactorXY.X), (int)(button.Height * dpi.ScaleFactorXY.Y)));
-                        using (iconN)
+                        using (var scaledIcon = new System.Drawing.Icon(icon, new System.Drawing.Size((int)(button.Height * dpi.ScaleFactorXY.X), (int)(button.Height * dpi.ScaleFactorXY.Y))))
                         {
-                            button.Source = Imaging.CreateBitmapSourceFromHIcon(iconN.Handle, System.Windows.Int32Rect.Empty, null);
+                            button.Source = Imaging.CreateBitmapSourceFromHIcon(scaledIcon.Handle, System.Windows.Int32Rect.Empty, null);
                         }
                     }
                     // The button is Collapsed in XAML and becomes visible only when the icon

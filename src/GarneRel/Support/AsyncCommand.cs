@@ -100,8 +100,7 @@ namespace Zalmerix.Support
             // A fresh pending placeholder makes Execution report not completed, and so Busy true,
             // until ExecuteTaskAsync swaps in the real task.
             tcs = new TaskCompletionSource<T>();
-            var t = new NotifyTaskCompletion<T>(tcs.Task);
-            Execution = t;
+            Execution = new NotifyTaskCompletion<T>(tcs.Task);
 
             // Set busy
             RaiseCanExecuteChanged();

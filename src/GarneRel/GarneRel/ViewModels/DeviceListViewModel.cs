@@ -111,9 +111,9 @@ namespace Zalmerix.GarneRel.ViewModels
         {
             // Descriptions of open devices are passed in, presumably so that devices already in
             // use are still reported.
-            var mdl = await MonitorDeviceFactory.GetDevicesAsync(
+            var descriptions = await MonitorDeviceFactory.GetDevicesAsync(
                                 TypedOpenedDevices.Select(d => d.Info));
-            var newlist = mdl.Select(m => new DeviceViewViewModel(this, m))
+            var newlist = descriptions.Select(m => new DeviceViewViewModel(this, m))
                                 .ToList();
 
             // Keyed by DevicePath; two entries with the same path would make ToDictionary throw.

@@ -131,10 +131,10 @@ namespace Zalmerix.GarneRel.ViewModels
                             {
                                 // The dialog starts from the pending value. OnClosedCanceller
                                 // closes it if the parent closes, and null means it was cancelled.
-                                var rv = await ValueCommitDialog.Show(Localizer.Apply(Properties.Resources.InputNewValue, Localizer.Get(Name)), this._deviceValue, ValueType, Converter, Formatter, parent.OnClosedCanceller);
-                                if (rv != null)
+                                var newValue = await ValueCommitDialog.Show(Localizer.Apply(Properties.Resources.InputNewValue, Localizer.Get(Name)), this._deviceValue, ValueType, Converter, Formatter, parent.OnClosedCanceller);
+                                if (newValue != null)
                                 {
-                                    await parent.SetDevicePropertyAsync(Name, rv);
+                                    await parent.SetDevicePropertyAsync(Name, newValue);
                                     this.MessageQueue?.Enqueue(Localizer.Apply(Properties.Resources.ValueStored, Localizer.Get(Name)));
                                 }
                             }

@@ -152,7 +152,7 @@ namespace Zalmerix.GarneRel.ViewModels
 
         [System.ComponentModel.DesignOnly(true)]
         [Obsolete("Designer support only", true)]
-        public DeviceViewViewModel( ) : this( (DeviceListViewModel) null)
+        public DeviceViewViewModel( ) : this(null)
         {
         }
 
