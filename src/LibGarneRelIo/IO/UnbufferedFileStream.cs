@@ -163,7 +163,7 @@ namespace Zalmerix.IO
 			get {
 				// This moves the OS file pointer, but reads and writes use the tracked position,
 				// so the stream position is unchanged.
-				return (long)NativeMethods.MaybeThrowLastError(NativeMethods.SetFilePointer(handle, 0, SeekOrigin.End));
+				return NativeMethods.MaybeThrowLastError(NativeMethods.SetFilePointer(handle, 0, SeekOrigin.End));
 			}
 		}
 
@@ -203,7 +203,7 @@ namespace Zalmerix.IO
 					return Interlocked.Add(ref internalPos, offset);
 
 				default:
-					long end = (long)NativeMethods.MaybeThrowLastError(NativeMethods.SetFilePointer(handle, offset, SeekOrigin.End));
+					long end = NativeMethods.MaybeThrowLastError(NativeMethods.SetFilePointer(handle, offset, SeekOrigin.End));
 					Interlocked.Exchange(ref internalPos, end);
 					return end;
 			}
